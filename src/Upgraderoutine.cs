@@ -24,6 +24,7 @@ namespace boostpiano7.codes
         private bool issoundsetdown = false;
         public string adlink = "www.jaltafen.com";
         private string adfilename = "null";
+        public WebClient downloadweb = null;
 
 
         public Upgraderoutine(Form1 form1)
@@ -202,7 +203,7 @@ namespace boostpiano7.codes
         /// </summary>
         public Task Fileupdate(string server, string progname, string location, string recvpath)
         {
-            WebClient web = new WebClient();
+            WebClient web = downloadweb = new WebClient();
             try
             {
                 string filename = progname + ".exe";
@@ -249,7 +250,7 @@ namespace boostpiano7.codes
                 Process currentProcess = Process.GetCurrentProcess();
                 currentFilePath = currentProcess.MainModule.FileName;
                 FileInfo fileinfo = new FileInfo(currentFilePath);
-                string pro = fileinfo.Name.ToString().Replace(fileinfo.Extension.ToString(), "");
+                string pro = Path.GetFileNameWithoutExtension(currentFilePath);
                 int awidth = forminstance.adpictureBox2.Width;
                 int aheight = forminstance.adpictureBox2.Height;
                 string addpath = "/image/AD/adforprogram.php?prog=" +
@@ -451,7 +452,7 @@ namespace boostpiano7.codes
         /// </summary>
         public async Task fileupdate(string server, string progname, string location)
         {
-            WebClient web = new WebClient();
+            WebClient web = downloadweb = new WebClient();
             try
             {
                 string filename = progname + ".exe";
@@ -545,7 +546,7 @@ namespace boostpiano7.codes
                 if (currentProcess.MainModule != null)
                 {
                     currentFilePath = currentProcess.MainModule.FileName;
-                    currentFilePath = Path.GetDirectoryName(currentFilePath) + progname + ".exe";
+                    currentFilePath = Path.Combine(Path.GetDirectoryName(currentFilePath), progname + ".exe");
                     FileInfo fileinfo = new FileInfo(currentFilePath);
                     string vers = fileinfo.CreationTime.ToString().Substring(0, 10).Replace("-", "");
                     web.DownloadProgressChanged += new DownloadProgressChangedEventHandler(WebClient_DownloadProgressChanged);
@@ -594,7 +595,7 @@ namespace boostpiano7.codes
                 Process currentProcess = Process.GetCurrentProcess();
                 currentFilePath = currentProcess.MainModule.FileName;
                 FileInfo fileinfo = new FileInfo(currentFilePath);
-                string pro = fileinfo.Name.ToString().Replace(fileinfo.Extension.ToString(), "");
+                string pro = Path.GetFileNameWithoutExtension(currentFilePath);
                 int awidth = forminstance.adpictureBox2.Width;
                 int aheight = forminstance.adpictureBox2.Height;
                 string addpath = "/soundsetlist.php";
@@ -612,7 +613,7 @@ namespace boostpiano7.codes
 
         public void downloadsoundset(string server, string path, string version)
         {
-            WebClient web = new WebClient();
+            WebClient web = downloadweb = new WebClient();
             try
             {
                 web.DownloadProgressChanged += new DownloadProgressChangedEventHandler(WebClient_DownloadProgressChanged);
@@ -645,7 +646,7 @@ namespace boostpiano7.codes
         }
         public void abortdownload()
         {
-
+            downloadweb?.CancelAsync();
         }
 
         private bool AllowPortInFirewall() //Allows Ports in Windows Firewall
