@@ -26,7 +26,6 @@ namespace boostpiano7.Tests
         public readonly string Work = Path.Combine(Path.GetTempPath(), "boostpiano7-work");
         public readonly string Program = Path.Combine(Path.GetTempPath(), "boostpiano7-started.exe");
         public Control Ui;
-        private readonly Thread ui;
         private readonly Process server;
 
         public StandIn()
@@ -50,7 +49,7 @@ namespace boostpiano7.Tests
                 "class P { static void Main(string[] a) { System.IO.File.WriteAllText(\"started.txt\", string.Join(\" \", a)); } }");
             Assert.False(result.Errors.HasErrors);
             var ready = new ManualResetEventSlim();
-            ui = new Thread(() =>
+            var ui = new Thread(() =>
             {
                 Ui = new Control();
                 Ui.CreateControl();
@@ -58,14 +57,13 @@ namespace boostpiano7.Tests
                 Application.Run();
             });
             ui.SetApartmentState(ApartmentState.STA);
+            ui.IsBackground = true;
             ui.Start();
             ready.Wait();
         }
 
         public void Dispose()
         {
-            Ui.Invoke(new Action(Application.ExitThread));
-            ui.Join();
             server.Kill();
         }
     }
@@ -94,7 +92,7 @@ namespace boostpiano7.Tests
 
         public void Dispose()
         {
-            if (form != null && !form.IsDisposed) form.Invoke(new Action(form.Close));
+            if (form != null && !form.IsDisposed) form.BeginInvoke(new Action(form.Close));
         }
 
         private string ServerFile(string path, byte[] content = null)
