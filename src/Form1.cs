@@ -12,7 +12,6 @@ namespace boostpiano7
         /// </summary>
         public Label progresslabel;
         internal Upgraderoutine upgraderoutine;
-        private readonly object logLock = new object();
 
         public Form1()
         {
@@ -34,10 +33,7 @@ namespace boostpiano7
         /// </summary>
         public void errorlog(string text)
         {
-            lock (logLock)
-            {
-                File.AppendAllText("errorlog.txt", DateTime.Now.ToString() + " : " + text + Environment.NewLine);
-            }
+            File.AppendAllText("errorlog.txt", DateTime.Now.ToString() + " : " + text + Environment.NewLine);
         }
     }
 }
