@@ -35,7 +35,6 @@ namespace boostpiano7.Tests
             free.Start();
             int port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
-            Directory.CreateDirectory(Root);
             string script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "server.py");
             server = Process.Start(new ProcessStartInfo("python3", $"\"{script}\" \"{Root}\" {port}") { UseShellExecute = false });
             Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:" + port);
