@@ -95,6 +95,10 @@ namespace boostpiano7.codes
             {
                 if (e.Error != null)
                 {
+                    // 받다 만 파일을 지우고 _b 로 옮겨 둔 원래 파일을 되돌림
+                    File.Delete(prfilepath);
+                    if (File.Exists(prfilepath.Replace(".exe", "_b.exe")))
+                        File.Move(prfilepath.Replace(".exe", "_b.exe"), prfilepath);
                     System.Windows.Forms.MessageBox.Show($"다운로드 완료 (오류 발생): {e.Error.Message}");
 
                 }
@@ -111,7 +115,7 @@ namespace boostpiano7.codes
 
 
                 }
-                if (File.Exists(prfilepath))
+                if (e.Error == null && File.Exists(prfilepath))
                 {
                     if (prlocation.Trim() == "")
                     {
@@ -495,6 +499,10 @@ namespace boostpiano7.codes
             {
                 if (e.Error != null)
                 {
+                    // 받다 만 파일을 지우고 _b 로 옮겨 둔 원래 파일을 되돌림
+                    File.Delete(prfilepath);
+                    if (File.Exists(prfilepath.Replace(".exe", "_b.exe")))
+                        File.Move(prfilepath.Replace(".exe", "_b.exe"), prfilepath);
                     System.Windows.Forms.MessageBox.Show($"다운로드 완료 (오류 발생): {e.Error.Message}");
 
                 }
@@ -511,7 +519,7 @@ namespace boostpiano7.codes
 
 
                 }
-                if (File.Exists(prfilepath))
+                if (e.Error == null && File.Exists(prfilepath))
                 {
                     if (prlocation.Trim() == "")
                     {

@@ -192,6 +192,20 @@ namespace boostpiano7.Tests
         }
 
         [Fact]
+        public void Failed_update_download_puts_the_program_back()
+        {
+            File.WriteAllText("boostpiano7.exe", "current");
+            Open();
+
+            On(() => form.upgraderoutine.fileupdate(Server, "boostpiano7", ""));
+            Answer(DialogResult.OK);
+            Thread.Sleep(2500);
+            Assert.Equal("current", File.ReadAllText("boostpiano7.exe"));
+            Assert.False(File.Exists("boostpiano7_b.exe"));
+            Assert.False(form.IsDisposed);
+        }
+
+        [Fact]
         public void Nothing_newer_on_server_downloads_nothing()
         {
             File.SetLastWriteTime(ServerFile("data/boostpiano7/boostpiano7.exe"), new DateTime(2000, 1, 1));
