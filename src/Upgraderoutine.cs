@@ -803,52 +803,7 @@ namespace boostpiano7.codes
                 s1 = "netsh http delete urlacl url = http://+:8888/";
                 sessionProcess.StandardInput.WriteLine(s1);
 
-                s1 = "netsh http delete urlacl url = http://+:80/Temporary_Listen_Addresses/";
-                sessionProcess.StandardInput.WriteLine(s1);
-
-                s1 = "netsh http delete urlacl url = http://*:5357/";
-                sessionProcess.StandardInput.WriteLine(s1);
-
-                s1 = "netsh http delete urlacl url = http://*:5358/";
-                sessionProcess.StandardInput.WriteLine(s1);
-
-                s1 = "netsh http delete urlacl url = http://*:2869/";
-                sessionProcess.StandardInput.WriteLine(s1);
-
-                s1 = "netsh http delete urlacl url = https://+:5986/wsman/";
-                sessionProcess.StandardInput.WriteLine(s1);
-
-                s1 = "netsh http delete urlacl url = http://+:47001/wsman/";
-                sessionProcess.StandardInput.WriteLine(s1);
-
-                s1 = "netsh http delete urlacl url = http://+:5985/wsman/";
-                sessionProcess.StandardInput.WriteLine(s1);
-
-                s1 = "netsh http delete urlacl url = https://+:443/sra_{BA195980-CD49-458b-9E23-C84EE0ADCD75}/";
-                sessionProcess.StandardInput.WriteLine(s1);
-
-                s1 = "netsh http delete urlacl url = http://+:10246/MDEServer/";
-                sessionProcess.StandardInput.WriteLine(s1);
-
-                s1 = "netsh http delete urlacl url = http://+:10247/apps/";
-                sessionProcess.StandardInput.WriteLine(s1);
-
                 s1 = "netsh http delete urlacl url = http://+:15099/";
-                sessionProcess.StandardInput.WriteLine(s1);
-
-                s1 = "netsh http delete urlacl url = https://+:3392/rdp/";
-                sessionProcess.StandardInput.WriteLine(s1);
-
-                s1 = "netsh http delete urlacl url = http://+:3387/rdp/";
-                sessionProcess.StandardInput.WriteLine(s1);
-
-                s1 = "netsh http delete urlacl url = https://+:10245/WMPNSSv4/";
-                sessionProcess.StandardInput.WriteLine(s1);
-
-                s1 = "netsh http delete urlacl url = http://+:10243/WMPNSSv4/";
-                sessionProcess.StandardInput.WriteLine(s1);
-
-                s1 = "netsh http delete urlacl url = https://*:5358/";
                 sessionProcess.StandardInput.WriteLine(s1);
 
                 s1 = "netsh http delete urlacl url = http://+:80/";
