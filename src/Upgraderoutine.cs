@@ -48,7 +48,7 @@ namespace boostpiano7.codes
                     forminstance.Invoke(new Action(() =>
                     {
                         forminstance.progressBar1.Visible = true;
-                        forminstance.progressBar1.Maximum = (int)e.TotalBytesToReceive;
+                        forminstance.progressBar1.Maximum = (int)Math.Max(e.TotalBytesToReceive, e.BytesReceived);
                         forminstance.progressBar1.Value = (int)e.BytesReceived;
 
                         int WWW = forminstance.Width / 2;
@@ -81,6 +81,7 @@ namespace boostpiano7.codes
             }
             catch (Exception x)
             {
+                progressdrawbool = true;
                 forminstance.errorlog("progress kind error : " + x.ToString());
             }
         }
@@ -281,7 +282,7 @@ namespace boostpiano7.codes
                     {
                         fileinfo = new FileInfo(adfilename);
 
-                        vers = fileinfo.LastWriteTime.ToString().Substring(0, 10).Replace("-", "");
+                        vers = fileinfo.LastWriteTime.ToString("yyyyMMdd");
                     }
                     string saddress = "http://www." + server + ".com/image/AD/image/" + this.adfilename;
                     if (int.Parse(vers) < int.Parse(s[num].Split(',')[1].ToString()))
@@ -289,6 +290,7 @@ namespace boostpiano7.codes
                         try
                         {
                             stream = await client.GetStreamAsync(saddress);
+                            using (stream)
                             using (MemoryStream ms = new MemoryStream())
                             {
                                 await stream.CopyToAsync(ms);
@@ -357,7 +359,7 @@ namespace boostpiano7.codes
                 {
                     fileinfo = new FileInfo(adfilename);
 
-                    vers = fileinfo.CreationTime.ToString().Substring(0, 10).Replace("-", "");
+                    vers = fileinfo.CreationTime.ToString("yyyyMMdd");
                 }
                 string saddress = "http://www." + server + ".com/image/AD/image/" + this.adfilename;
                 if (int.Parse(vers) < int.Parse(s[num].Split(',')[1].ToString()))
@@ -371,8 +373,8 @@ namespace boostpiano7.codes
             {
                 forminstance.errorlog("adcheck error : " + x.ToString());
             }
-
-            web.Dispose();
+            finally
+            { web.Dispose(); }
             return "null";
         }
 
@@ -556,7 +558,7 @@ namespace boostpiano7.codes
                     currentFilePath = currentProcess.MainModule.FileName;
                     currentFilePath = Path.Combine(Path.GetDirectoryName(currentFilePath), progname + ".exe");
                     FileInfo fileinfo = new FileInfo(currentFilePath);
-                    string vers = fileinfo.CreationTime.ToString().Substring(0, 10).Replace("-", "");
+                    string vers = fileinfo.CreationTime.ToString("yyyyMMdd");
                     web.DownloadProgressChanged += new DownloadProgressChangedEventHandler(WebClient_DownloadProgressChanged);
                     web.DownloadStringCompleted += new DownloadStringCompletedEventHandler(WebClient_DownloadStringCompleted);
                     string addpath = "/upgrader.php?program=" + progname + "&directory='" + serverfolder + "'";
@@ -635,7 +637,7 @@ namespace boostpiano7.codes
                 {
                     var fileinfo = new FileInfo(adfilename);
 
-                    vers = fileinfo.CreationTime.ToString().Substring(0, 10).Replace("-", "");
+                    vers = fileinfo.CreationTime.ToString("yyyyMMdd");
                 }
                 string saddress = "http://www." + server + ".com/data/instruments/soundsample/" + adfilename;
                 if (int.Parse(vers) < int.Parse(version))
