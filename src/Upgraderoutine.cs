@@ -51,11 +51,11 @@ namespace boostpiano7.codes
                         forminstance.progressBar1.Maximum = (int)Math.Max(e.TotalBytesToReceive, e.BytesReceived);
                         forminstance.progressBar1.Value = (int)e.BytesReceived;
 
-                        int WWW = forminstance.Width / 2;
-                        forminstance.progressBar1.Width = WWW;
+                        int barwidth = forminstance.Width / 2;
+                        forminstance.progressBar1.Width = barwidth;
                         forminstance.progressBar1.Height = 50;
                         forminstance.progressBar1.Location =
-                            new System.Drawing.Point((forminstance.Width - WWW) / 2,
+                            new System.Drawing.Point((forminstance.Width - barwidth) / 2,
                             (forminstance.Height - forminstance.Height / 2) / 2);
                         forminstance.progressBar1.BringToFront();
 
@@ -213,14 +213,14 @@ namespace boostpiano7.codes
             {
                 string filename = progname + ".exe";
                 string prefilename = filename;
-                string retest = Path.GetFileName(filename.Replace(".exe", "_b.exe"));
-                if (System.IO.File.Exists(retest))
+                string backupfilename = Path.GetFileName(filename.Replace(".exe", "_b.exe"));
+                if (System.IO.File.Exists(backupfilename))
                 {
-                    System.IO.File.Delete(retest);
+                    System.IO.File.Delete(backupfilename);
                 }
                 if (System.IO.File.Exists(prefilename))  // 현재 폴더의 존재하는 파일명과 만들 파일명이 일치할시 예외처리
                 {
-                    System.IO.File.Move(prefilename, retest);
+                    System.IO.File.Move(prefilename, backupfilename);
                 }
 
 
@@ -463,14 +463,14 @@ namespace boostpiano7.codes
             {
                 string filename = progname + ".exe";
                 string prefilename = filename;
-                string retest = Path.GetFileName(filename.Replace(".exe", "_b.exe"));
-                if (System.IO.File.Exists(retest))
+                string backupfilename = Path.GetFileName(filename.Replace(".exe", "_b.exe"));
+                if (System.IO.File.Exists(backupfilename))
                 {
-                    System.IO.File.Delete(retest);
+                    System.IO.File.Delete(backupfilename);
                 }
                 if (System.IO.File.Exists(prefilename))  // 현재 폴더의 존재하는 파일명과 만들 파일명이 일치할시 예외처리
                 {
-                    System.IO.File.Move(prefilename, retest);
+                    System.IO.File.Move(prefilename, backupfilename);
                 }
 
 
