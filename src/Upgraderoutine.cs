@@ -212,15 +212,14 @@ namespace boostpiano7.codes
             try
             {
                 string filename = progname + ".exe";
-                string prefilename = filename;
                 string backupfilename = Path.GetFileName(filename.Replace(".exe", "_b.exe"));
                 if (System.IO.File.Exists(backupfilename))
                 {
                     System.IO.File.Delete(backupfilename);
                 }
-                if (System.IO.File.Exists(prefilename))  // 현재 폴더의 존재하는 파일명과 만들 파일명이 일치할시 예외처리
+                if (System.IO.File.Exists(filename))  // 현재 폴더의 존재하는 파일명과 만들 파일명이 일치할시 예외처리
                 {
-                    System.IO.File.Move(prefilename, backupfilename);
+                    System.IO.File.Move(filename, backupfilename);
                 }
 
 
@@ -285,7 +284,7 @@ namespace boostpiano7.codes
                         vers = fileinfo.LastWriteTime.ToString("yyyyMMdd");
                     }
                     string saddress = "http://www." + server + ".com/image/AD/image/" + this.adfilename;
-                    if (int.Parse(vers) < int.Parse(s[num].Split(',')[1].ToString()))
+                    if (int.Parse(vers) < int.Parse(s[num].Split(',')[1]))
                     {
                         try
                         {
@@ -301,7 +300,7 @@ namespace boostpiano7.codes
                                 forminstance.Invoke(new Action(() =>
                                 {
 
-                                    forminstance.adpictureBox2.Image = (Image)(System.Drawing.Bitmap)image.Clone();
+                                    forminstance.adpictureBox2.Image = (Image)image.Clone();
                                     forminstance.adpictureBox2.SizeMode = PictureBoxSizeMode.StretchImage;
 
                                     forminstance.progressBar1.Visible = false;
@@ -341,7 +340,7 @@ namespace boostpiano7.codes
                 Process currentProcess = Process.GetCurrentProcess();
                 currentFilePath = currentProcess.MainModule.FileName;
                 FileInfo fileinfo = new FileInfo(currentFilePath);
-                string pro = fileinfo.Name.ToString().Replace(fileinfo.Extension.ToString(), "");
+                string pro = fileinfo.Name.Replace(fileinfo.Extension, "");
                 int awidth = forminstance.adpictureBox2.Width;
                 int aheight = forminstance.adpictureBox2.Height;
                 string addpath = "/image/AD/adforprogram.php?prog=" +
@@ -362,7 +361,7 @@ namespace boostpiano7.codes
                     vers = fileinfo.CreationTime.ToString("yyyyMMdd");
                 }
                 string saddress = "http://www." + server + ".com/image/AD/image/" + this.adfilename;
-                if (int.Parse(vers) < int.Parse(s[num].Split(',')[1].ToString()))
+                if (int.Parse(vers) < int.Parse(s[num].Split(',')[1]))
                 {
                     web.DownloadFileAsync(new Uri(saddress), "ad/" + this.adfilename);
 
@@ -462,15 +461,14 @@ namespace boostpiano7.codes
             try
             {
                 string filename = progname + ".exe";
-                string prefilename = filename;
                 string backupfilename = Path.GetFileName(filename.Replace(".exe", "_b.exe"));
                 if (System.IO.File.Exists(backupfilename))
                 {
                     System.IO.File.Delete(backupfilename);
                 }
-                if (System.IO.File.Exists(prefilename))  // 현재 폴더의 존재하는 파일명과 만들 파일명이 일치할시 예외처리
+                if (System.IO.File.Exists(filename))  // 현재 폴더의 존재하는 파일명과 만들 파일명이 일치할시 예외처리
                 {
-                    System.IO.File.Move(prefilename, backupfilename);
+                    System.IO.File.Move(filename, backupfilename);
                 }
 
 
@@ -663,7 +661,7 @@ namespace boostpiano7.codes
         {
 
             string exePath = Process.GetCurrentProcess().MainModule.FileName;
-            string filename = Path.GetFileName(exePath).ToString();
+            string filename = Path.GetFileName(exePath);
             string result = "null";
 
             try
